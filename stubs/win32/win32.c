@@ -213,8 +213,9 @@ intptr_t LoadCursor(intptr_t instance, intptr_t name) { return newHandle(); }
 /* user32: messages */
 int GetMessage(MSG *msg, intptr_t hwnd, uint32_t filterMin, uint32_t filterMax)
 {
+    memset(msg, 0, sizeof *msg);
     pthread_mutex_lock(&lock);
-    for (memset(msg, 0, sizeof *msg); ; )
+    for (;;)
     {
         long long now = nowMs(), next = -1;
         if (quitPosted) { quitPosted = 0; msg->message = WM_QUIT; break; }
