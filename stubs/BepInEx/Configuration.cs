@@ -17,8 +17,7 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         readonly string _path;
-        readonly Dictionary<string, string> _values = new Dictionary<string, string>();
-        readonly List<string[]> _entries = new List<string[]>(); // section, key, description
+        readonly List<string[]> _entries = new List<string[]>(); // section, key, description, value
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
@@ -31,31 +30,24 @@ namespace BepInEx.Configuration
                     int eq = line.IndexOf('=');
                     if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2).Trim();
                     else if (!line.StartsWith("#") && eq > 0)
-                        Keep(section, line.Substring(0, eq).Trim(), null, line.Substring(eq + 1).Trim());
+                        _entries.Add(new[] { section, line.Substring(0, eq).Trim(), null, line.Substring(eq + 1).Trim() });
                 }
             else if (saveOnInit) Save();
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            if (_values.TryGetValue(section + "\n" + key, out var raw))
+            var entry = _entries.FirstOrDefault(e => e[0] == section && e[1] == key);
+            if (entry != null)
             {
-                Keep(section, key, description, raw);
-                try { return new ConfigEntry<T>((T)Convert.ChangeType(raw, typeof(T), CultureInfo.InvariantCulture)); }
+                entry[2] = description;
+                try { return new ConfigEntry<T>((T)Convert.ChangeType(entry[3], typeof(T), CultureInfo.InvariantCulture)); }
                 catch (FormatException) { return new ConfigEntry<T>(defaultValue); }
             }
             string text = defaultValue is bool on ? (on ? "true" : "false") : Convert.ToString(defaultValue, CultureInfo.InvariantCulture);
-            Keep(section, key, description, text);
+            _entries.Add(new[] { section, key, description, text });
             Save();
             return new ConfigEntry<T>(defaultValue);
-        }
-
-        void Keep(string section, string key, string description, string value)
-        {
-            var entry = _entries.FirstOrDefault(e => e[0] == section && e[1] == key);
-            if (entry == null) _entries.Add(new[] { section, key, description });
-            else entry[2] = description ?? entry[2];
-            _values[section + "\n" + key] = value;
         }
 
         void Save()
@@ -69,7 +61,7 @@ namespace BepInEx.Configuration
                     foreach (var e in _entries.Where(e => e[0] == section))
                     {
                         if (e[2] != null) file.WriteLine("## " + e[2]);
-                        file.WriteLine(e[1] + " = " + _values[section + "\n" + e[1]]);
+                        file.WriteLine(e[1] + " = " + e[3]);
                         file.WriteLine();
                     }
                 }
