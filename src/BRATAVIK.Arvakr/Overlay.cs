@@ -395,7 +395,7 @@ namespace BRATAVIK.Arvakr
 
         static void Reposition(IntPtr hwnd)
         {
-            if (_gameHwnd == IntPtr.Zero && ArvakrPatcher.DockToGame.Value)
+            if (_gameHwnd == IntPtr.Zero)
                 EnumWindows(_enumProc, IntPtr.Zero);
 
             var area = Target();

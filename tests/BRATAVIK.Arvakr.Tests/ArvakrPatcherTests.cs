@@ -73,8 +73,14 @@ namespace BRATAVIK.Arvakr.Tests
             Assert.Equal((2, "BepInEx: Out of memory"), (Overlaid<int>("_errors"), Overlaid<string>("_errorText")));
             WaitUntil(() => Placed(725, 471, 470, 138), 5);
 
-            // Docked over Unity's window once it shows: half its width, low in it.
+            // With docking off the game window is still found, for the settled check, but the bar stays centred.
+            ArvakrPatcher.DockToGame.Value = false;
             Program.OpenGameWindow();
+            WaitUntil(() => Overlaid<IntPtr>("_gameHwnd") != IntPtr.Zero, 5);
+            Assert.True(Placed(725, 471, 470, 138));
+
+            // Docked over Unity's window: half its width, low in it.
+            ArvakrPatcher.DockToGame.Value = true;
             WaitUntil(() => Placed(420, 578, 640, 138), 5);
 
             // The game stage: the count completes and the active source becomes the subject.
