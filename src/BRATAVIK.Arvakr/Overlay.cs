@@ -484,8 +484,8 @@ namespace BRATAVIK.Arvakr
             _minimized = true;
             ShowWindow(hwnd, SW_HIDE);
             int style = GetWindowLong(hwnd, GWL_EXSTYLE);
-            style &= ~0x00000080;
-            style |= 0x00040000;
+            style &= ~(int)WS_EX_TOOLWINDOW;
+            style |= (int)WS_EX_APPWINDOW;
             SetWindowLong(hwnd, GWL_EXSTYLE, style);
             ShowWindow(hwnd, SW_SHOWMINNOACTIVE);
         }
