@@ -136,6 +136,7 @@ namespace BRATAVIK.Arvakr
         const int TimerId = 1;
         const int FrameMs = 33;
         const int PollEveryTicks = 10;
+        const int TimeoutSecondsMin = 10;
         const int ResponsiveStreakToClose = 6;
 
         static readonly IntPtr HWND_TOPMOST = new IntPtr(-1);
@@ -175,7 +176,7 @@ namespace BRATAVIK.Arvakr
         {
             try
             {
-                _deadlineMs = Math.Max(PollEveryTicks, ArvakrPatcher.TimeoutSeconds.Value) * 1000L;
+                _deadlineMs = Math.Max(TimeoutSecondsMin, ArvakrPatcher.TimeoutSeconds.Value) * 1000L;
                 Life.Start();
                 if (ArvakrPatcher.KeepWindowAlive.Value)
                     DisableProcessWindowsGhosting();
