@@ -358,10 +358,8 @@ namespace BRATAVIK.Arvakr
                     int width = window.Right - window.Left;
                     int x = cursor.X - window.Left;
                     int y = cursor.Y - window.Top;
-                    bool hotClose = CloseButtonShown() && Inside(CloseRect(width), x, y);
-                    _closeHot = hotClose;
-                    bool hotMin = MinButtonShown() && Inside(MinRect(width), x, y);
-                    _minHot = hotMin;
+                    _closeHot = CloseButtonShown() && Inside(CloseRect(width), x, y);
+                    _minHot = MinButtonShown() && Inside(MinRect(width), x, y);
                 }
             }
             else { _closeHot = false; _minHot = false; }
@@ -497,7 +495,7 @@ namespace BRATAVIK.Arvakr
             _closeHot = false;
             try { ArvakrPatcher.Log?.LogMessage("Startup stopped from the loading bar."); } catch { }
             try { InvalidateRect(hwnd, IntPtr.Zero, false); UpdateWindow(hwnd); } catch { }
-            try { System.Threading.Thread.Sleep(250); } catch { }
+            try { Thread.Sleep(250); } catch { }
             TerminateProcess(GetCurrentProcess(), 0);
         }
 
