@@ -576,22 +576,22 @@ namespace BRATAVIK.Arvakr
             {
                 var mr = MinRect(w);
                 if (_minHot) FillRect(hdc, ref mr, _brushTrack);
-                IntPtr penHot = SelectObject(hdc, _minHot ? _penCloseHot : _penClose);
+                IntPtr oldPen = SelectObject(hdc, _minHot ? _penCloseHot : _penClose);
                 int y = mr.Bottom - 9;
                 MoveToEx(hdc, mr.Left + 7, y, IntPtr.Zero);
                 LineTo(hdc, mr.Right - 7, y);
-                SelectObject(hdc, penHot);
+                SelectObject(hdc, oldPen);
             }
             if (CloseButtonShown())
             {
                 var cb = CloseRect(w);
                 if (_closeHot) FillRect(hdc, ref cb, _brushTrack);
-                IntPtr pen = SelectObject(hdc, _closeHot ? _penCloseHot : _penClose);
+                IntPtr oldPen = SelectObject(hdc, _closeHot ? _penCloseHot : _penClose);
                 MoveToEx(hdc, cb.Left + 8, cb.Top + 8, IntPtr.Zero);
                 LineTo(hdc, cb.Right - 8, cb.Bottom - 8);
                 MoveToEx(hdc, cb.Right - 9, cb.Top + 8, IntPtr.Zero);
                 LineTo(hdc, cb.Left + 7, cb.Bottom - 8);
-                SelectObject(hdc, pen);
+                SelectObject(hdc, oldPen);
             }
 
             SetTextColor(hdc, ColorTextDim);
